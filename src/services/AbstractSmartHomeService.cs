@@ -42,7 +42,7 @@ namespace SelvaVex.services
             MyId = getLatestId() + 1;
             // Data file name is name.type.id.txt, e.g. "kert.homerseklet.3.txt"; the controller
             // rebuilds paths in this form.
-            DataFileFullPath = $"{dataDirectory}\\{name}.{type}.{MyId}.txt";
+            DataFileFullPath = Path.Combine(dataDirectory, $"{name}.{type}.{MyId}.txt");
             if (File.Exists(DataFileFullPath))
             {
                 throw new SmartHomeComponentException("Időközben létrejött már egy ilyen komponens.");
@@ -59,10 +59,14 @@ namespace SelvaVex.services
             LockFile(fileName);
 
             var encoding = new UTF8Encoding(false);
-            var readAllLines = File.ReadAllLines(fileName, encoding);
-
-            ReleaseFile(fileName);
-            return readAllLines;
+            try
+            {
+                return File.ReadAllLines(fileName, encoding);
+            }
+            finally
+            {
+                ReleaseFile(fileName);
+            }
         }
 
         protected List<SensorData> ReadSensorFile()
@@ -82,7 +86,7 @@ namespace SelvaVex.services
 
         protected List<Tool> ReadToolsFile()
         {
-            var lines = ReadFile(DataDirectory + $"\\{REGISTER_FILE_NAME}");
+            var lines = ReadFile(Path.Combine(DataDirectory, REGISTER_FILE_NAME));
             var tools = new List<Tool>();
             // Register lines are id;timestamp;name;type, so a name containing ';' would shift the
             // fields.
@@ -123,7 +127,7 @@ namespace SelvaVex.services
 
         protected void RegisterTool(Tool tool)
         {
-            WriteFile(DataDirectory + $"\\{REGISTER_FILE_NAME}", new[] {tool.ToString()}, true);
+            WriteFile(Path.Combine(DataDirectory, REGISTER_FILE_NAME), new[] {tool.ToString()}, true);
         }
 
         protected void DeleteFromFile(string fileName, string lineToDelete)
@@ -162,7 +166,7 @@ namespace SelvaVex.services
 
         protected void RemoveTool(Tool tool)
         {
-            DeleteFromFile(DataDirectory + $"\\{REGISTER_FILE_NAME}", tool.ToString());
+            DeleteFromFile(Path.Combine(DataDirectory, REGISTER_FILE_NAME), tool.ToString());
         }
 
         /// <summary>
@@ -170,7 +174,7 @@ namespace SelvaVex.services
         /// </summary>
         protected int getLatestId()
         {
-            if (File.Exists(DataDirectory + $"\\{REGISTER_FILE_NAME}"))
+            if (File.Exists(Path.Combine(DataDirectory, REGISTER_FILE_NAME)))
             {
                 var tools = ReadToolsFile();
                 return tools.Any() ? tools.Last().id : 0;

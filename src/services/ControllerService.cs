@@ -17,7 +17,7 @@ namespace SelvaVex.services
 
         public ControllerService(string dataDirectory) : base(dataDirectory)
         {
-            ToolFileFullPath = dataDirectory + $"\\{REGISTER_FILE_NAME}";
+            ToolFileFullPath = Path.Combine(dataDirectory, REGISTER_FILE_NAME);
         }
 
         public override void Start()
@@ -130,7 +130,7 @@ namespace SelvaVex.services
             tools = ClearTemperatureSensors(tools);
 
             var lines = tools.Select((t) => t.ToString()).ToArray();
-            WriteFile(DataDirectory + $"\\{REGISTER_FILE_NAME}", lines);
+            WriteFile(Path.Combine(DataDirectory, REGISTER_FILE_NAME), lines);
         }
 
         private List<Tool> ClearNonExistingNotRunningInstances(List<Tool> tools)
@@ -206,9 +206,9 @@ namespace SelvaVex.services
                             numberOfFalseTemperatures++;
                         }
                     });
-                    // Removed when the last reading is over 1 second old or more than two readings
+                    // Removed when the last reading is over 2 seconds old or more than two readings
                     // are off.
-                    if ((DateTime.Now - DateTime.Parse(data.Last().timeStamp)).TotalSeconds > 1 || numberOfFalseTemperatures > 2)
+                    if ((DateTime.Now - DateTime.Parse(data.Last().timeStamp)).TotalSeconds > 2 || numberOfFalseTemperatures > 2)
                     {
                         Console.WriteLine($"A {tool.name}.{tool.type} hőmérséklet szenzor törlése kerül, mert nem frissülnek az adatai, vagy hibás adatai vannak.");
                         DeleteFile(filePathById);
@@ -270,7 +270,7 @@ namespace SelvaVex.services
         /// </summary>
         private void SendLampCommand(string command, Tool tool)
         {
-            var lampFileFullPath = $"{DataDirectory}\\{tool.name}.{tool.type}.{tool.id}.txt";
+            var lampFileFullPath = Path.Combine(DataDirectory, $"{tool.name}.{tool.type}.{tool.id}.txt");
             WriteFile(lampFileFullPath, new[] { command });
         }
 
@@ -303,7 +303,7 @@ namespace SelvaVex.services
             }
 
             // Builds the same name.type.id.txt path as the device constructor.
-            return $"{DataDirectory}\\{toolOfId.name}.{toolOfId.type}.{id}.txt";
+            return Path.Combine(DataDirectory, $"{toolOfId.name}.{toolOfId.type}.{id}.txt");
         }
     }
 }
