@@ -136,9 +136,9 @@ namespace SelvaVex.services
 
             var encoding = new UTF8Encoding(false);
 
-            // Throws while still holding the lock, leaving the lock file behind.
             if (!File.Exists(fileName))
             {
+                ReleaseFile(fileName);
                 throw new IOException($"Nem tudom a \"{lineToDelete}\" sort törölni mert a file ("+ fileName + ") nem létezik.");
             }
 
@@ -157,6 +157,7 @@ namespace SelvaVex.services
             LockFile(fileName);
             if (!File.Exists(fileName))
             {
+                ReleaseFile(fileName);
                 throw new IOException($"Nem tudom a \"{fileName}\" fájlt törölni, mert nem létezik.");
             }
 
@@ -184,8 +185,8 @@ namespace SelvaVex.services
         }
 
         /// <summary>
-        /// Waits in one second steps while another copy holds the lock; checking and creating are
-        /// separate steps.
+        /// Waits in one second steps while another copy holds the lock; when another copy creates
+        /// it between the check and the creation, the wait starts again.
         /// </summary>
         private void LockFile(string fileName)
         {
@@ -195,8 +196,15 @@ namespace SelvaVex.services
                 Console.WriteLine("A file használatban van. Várakozás...");
                 Thread.Sleep(1000);
             }
-            using (File.Create(lockFileName))
+            try
             {
+                using (new FileStream(lockFileName, FileMode.CreateNew))
+                {
+                }
+            }
+            catch (IOException) when (File.Exists(lockFileName))
+            {
+                LockFile(fileName);
             }
         }
 

@@ -125,12 +125,13 @@ namespace SelvaVex.services
         private void CleanAndRefresh()
         {
             var tools = ReadToolsFile();
+            var registeredTools = tools.ToList();
             tools = ClearNonExistingNotRunningInstances(tools);
             tools = ClearLamps(tools);
             tools = ClearTemperatureSensors(tools);
 
-            var lines = tools.Select((t) => t.ToString()).ToArray();
-            WriteFile(Path.Combine(DataDirectory, REGISTER_FILE_NAME), lines);
+            // Removes only the cleared lines, so devices registered meanwhile stay.
+            registeredTools.Except(tools).ToList().ForEach(RemoveTool);
         }
 
         private List<Tool> ClearNonExistingNotRunningInstances(List<Tool> tools)

@@ -70,7 +70,7 @@ namespace SelvaVex.services
                 var followedTool = ReadToolsFile().Find(tool => tool.id.Equals(Convert.ToInt32(followId)));
                 // The followed device is assumed to be a motion sensor; its type is fixed in the
                 // path.
-                ShouldFollow = System.IO.Path.Combine(DataDirectory, $"{followedTool.name}.mozgas.{followedTool.id}.txt");
+                ShouldFollow = System.IO.Path.Combine(DataDirectory, $"{followedTool?.name}.mozgas.{followedTool?.id}.txt");
                 if (!System.IO.File.Exists(ShouldFollow))
                 {
                     ShouldFollow = "";

@@ -163,7 +163,7 @@ namespace SelvaVex.Tests
         }
 
         [Fact]
-        public void Cleanup_KeepsRunningDevices_AndRemovesDeadOnesAndABadTemperatureSensor()
+        public void Cleanup_KeepsRunningAndNewDevices_AndRemovesDeadOnesAndABadTemperatureSensor()
         {
             var sensor = Device("1", "kint");
             Device("3", "nappali");
@@ -175,12 +175,17 @@ namespace SelvaVex.Tests
             for (var run = 1; run <= 3; run++)
             {
                 controller.Send("4\n");
+                if (run == 1)
+                {
+                    // Registers while the controller probes the lamps.
+                    controller.WaitFor("A ajto.mozgas szenzor törlése kerül, mert az adatfájlja nem létezik.");
+                    Device("2", "uj");
+                }
                 controller.WaitFor(Menu, run + 1);
             }
-            Assert.Contains("A ajto.mozgas szenzor törlése kerül, mert az adatfájlja nem létezik.", controller.Output);
             Assert.Contains("A pince.lampa lámpa törlése kerül", controller.Output);
             Assert.DoesNotContain("kint.homerseklet", controller.Output);
-            Assert.Equal(new[] { "kint", "nappali" }, Register().Select(line => line.Split(';')[2]));
+            Assert.Equal(new[] { "kint", "nappali", "uj" }, Register().Select(line => line.Split(';')[2]));
             Assert.False(File.Exists(PathOf("pince.lampa.3.txt")));
 
             sensor.Send("\n");
@@ -190,7 +195,7 @@ namespace SelvaVex.Tests
             controller.Send("4\n");
             controller.WaitFor("A kint.homerseklet hőmérséklet szenzor törlése kerül");
             controller.WaitFor(Menu, 5);
-            Assert.Equal(new[] { "nappali" }, Register().Select(line => line.Split(';')[2]));
+            Assert.Equal(new[] { "nappali", "uj" }, Register().Select(line => line.Split(';')[2]));
             Assert.True(sensor.Exits());
         }
 
