@@ -34,8 +34,8 @@ namespace SelvaVex.services
                     var rnd = new Random();
                     int value = rnd.Next(0, 100);
                     // Values 0 to 10 out of 0 to 99 mean movement, about 11 percent.
-                    var isMoving = value > 10 ? 0 : 1;
-                    SaveMovement(isMoving != 0, DateTime.Now);
+                    var isMoving = value <= 10;
+                    SaveMovement(isMoving, DateTime.Now);
                     System.Threading.Thread.Sleep(1000);
                 }
                 key = Console.ReadKey(true);
