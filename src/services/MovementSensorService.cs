@@ -10,8 +10,7 @@ namespace SelvaVex.services
     {
         public MovementSensorService(string dataDirectory, string name) : base(dataDirectory, name, "mozgas")
         {
-            var now = DateTime.Now;
-            SaveMovement(false, now);
+            SaveMovement(false, DateTime.Now);
         }
 
         public override void Start()

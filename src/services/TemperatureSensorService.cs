@@ -15,8 +15,7 @@ namespace SelvaVex.services
             var rnd = new Random();
             // Default is 19 to 24, the upper bound being exclusive.
             DefaultTemperature = rnd.Next(19,25);
-            var now = DateTime.Now;
-            SaveTemperature(DefaultTemperature, now);
+            SaveTemperature(DefaultTemperature, DateTime.Now);
         }
 
         public override void Start()
@@ -55,7 +54,7 @@ namespace SelvaVex.services
         {
             var temperature = DefaultTemperature;
             // Repeats until the value is outside default-2 to default+2.
-            while (temperature >= DefaultTemperature-2 && !(temperature > DefaultTemperature+2))
+            while (temperature >= DefaultTemperature-2 && temperature <= DefaultTemperature+2)
             {
                 var rnd = new Random();
                 temperature = rnd.Next(-100,100);
